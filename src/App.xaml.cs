@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace PowerFCTuner
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -1,0 +1,5 @@
+namespace PowerFCTuner;
+
+public partial class MainWindow
+{
+}

@@ -358,7 +358,7 @@ namespace PowerFCTuner
                 return false;
             }
 
-            if (IsCellLocked("TuningBaseGrid", row, col, includeRow: false) && _autoTuningActive)
+            if (IsCellLocked("TuningBaseGrid", row, col, showPopup: false) && _autoTuningActive)
             {
                 return false;
             }
@@ -473,6 +473,11 @@ namespace PowerFCTuner
 
             return Math.Clamp(((rawValue - closed) / (wideOpen - closed)) * 100.0, 0.0, 100.0);
         }
+
+        /// <summary>
+        /// One AFR sample that passed the gates: its AFR, target-to-AFR error ratio, knock and time.
+        /// </summary>
+        private sealed record AcceptedAfrSample(double Afr, double ErrorRatio, int Knock, DateTime CapturedUtc);
 
         /// <summary>
         /// Keeps only the newest MaximumAutotuneSamplesPerCell samples per cell by dropping the
@@ -652,7 +657,7 @@ namespace PowerFCTuner
                 return;
             }
 
-            if (IsCellLocked("TuningBaseGrid", row, col, includeRow: false))
+            if (IsCellLocked("TuningBaseGrid", row, col, showPopup: false))
             {
                 StatusText.Text = "AutoTuning skipped a locked Base Map cell.";
                 return;
@@ -787,7 +792,7 @@ namespace PowerFCTuner
 
                 var progress = new Progress<int>(value => ReadProgressBar.Value = value);
                 // Sends only the changed payloads rather than replacing the whole map.
-                var result = await _serialReader.WriteMapAsync(_selectedPort!, _baudRate, replaceAll: false, changedPayloads, progress);
+                var result = await _serialReader.WriteMapAsync(_selectedPort!, _baudRate, evenParity: false, changedPayloads, progress);
                 _isOnline = true;
                 MergeDocumentRecords(result);
                 ClearWrittenLoggingCells();

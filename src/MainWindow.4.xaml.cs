@@ -544,7 +544,7 @@ namespace PowerFCTuner
                 return;
             }
 
-            SetMapGrid(InjectorGrid, PfcMapDecoder.CreateMapTable(_currentDocument, InjectorAfrToggle.IsChecked == true ? PfcMapKind.InjectorAfr : PfcMapKind.InjectorPercent));
+            SetMapGrid(InjectorGrid, PfcMapDecoder.CreateMapTable(_currentDocument, InjectorAfrToggle.IsChecked == true ? PfcMapKind.InjectorAfr : PfcMapKind.InjectorCorrection));
         }
 
         /// <summary>

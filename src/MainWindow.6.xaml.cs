@@ -453,7 +453,7 @@ public partial class MainWindow : Window
         // The injector table is restored as an AFR target map or as an injector correction map,
         // depending on the saved toggle.
         PfcMapDocument? restoreDocument = _tuningDocument ?? _currentDocument;
-        _workingInjectorTable = RestoreSessionTable(session.WorkingInjectorCorrection, restoreDocument, session.WorkingInjectorIsAfr ? PfcMapKind.AfrTarget : PfcMapKind.InjectorCorrection);
+        _workingInjectorTable = RestoreSessionTable(session.WorkingInjectorCorrection, restoreDocument, session.WorkingInjectorIsAfr ? PfcMapKind.InjectorAfr : PfcMapKind.InjectorCorrection);
         _workingBaseTable = RestoreSessionTable(session.WorkingBaseMap, restoreDocument, PfcMapKind.BaseFuel);
         _workingIgnitionTable = RestoreSessionTable(session.WorkingIgnition, restoreDocument, PfcMapKind.Ignition);
         _workingSecondIgnitionTable = RestoreSessionTable(session.WorkingSecondIgnition, restoreDocument, PfcMapKind.IgnitionSecondary);

@@ -50,7 +50,7 @@ public partial class MainWindow
                 return;
             }
 
-            if (IsCellLocked("TuningBaseGrid", row, col))
+            if (IsCellLocked("TuningBaseGrid", row, col, showPopup: false))
             {
                 return;
             }

@@ -233,7 +233,7 @@ public sealed class PfcSerialReader
         int baudRate,
         bool evenParity,
         IProgress<int> progress,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         // Reads every CoreReadSpecs entry, aliases included, in one port session.
         return await ReadSpecsAsync(portName, baudRate, evenParity, CoreReadSpecs, progress, cancellationToken);
@@ -245,7 +245,7 @@ public sealed class PfcSerialReader
         bool evenParity,
         string mapName,
         IProgress<int> progress,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         // Builds the table-id set for the named group from PfcMapDecoder's lists. It always adds
         // 243 (0xF3), 245 (0xF5) and 138 (0x8A), so those three tables come back with every group.
@@ -272,7 +272,7 @@ public sealed class PfcSerialReader
         bool evenParity,
         IReadOnlyDictionary<byte, string> tableNames,
         IProgress<int>? progress,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         // Requests go out in ascending id order, and each id serves as both command and table id,
         // so no alias handling applies here.
@@ -290,7 +290,7 @@ public sealed class PfcSerialReader
         bool evenParity,
         IReadOnlyDictionary<byte, byte[]> payloads,
         IProgress<int>? progress,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         // All writes finish before any read-back starts. A missing acknowledgement throws, which
         // skips the read-back and leaves the earlier tables already sent.
@@ -312,7 +312,7 @@ public sealed class PfcSerialReader
         IReadOnlyDictionary<byte, byte[]> payloads,
         IReadOnlyDictionary<byte, string> tableNames,
         IProgress<int>? progress,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         // Same write-then-read-back sequence as WriteMapAsync, but with the longer settings delay
         // and caller-supplied names. The read-back covers the ids in tableNames, which need not

@@ -21,35 +21,71 @@ namespace PowerFCTuner;
 public partial class MainWindow : Window
 {
     /// <summary>
+    /// Encodes the working grid of one map name into record payloads by table id, with the same
+    /// encoder WriteMapToPfc_Click picks for that name. An empty grid, an unparsable cell or an
+    /// unknown name gives an empty set.
+    /// </summary>
+    private Dictionary<byte, byte[]> BuildWorkingMapPayloads(string mapName) => mapName switch
+    {
+        "Injector" => BuildByteMapPayloads(_workingInjectorTable!, PfcMapDecoder.InjectorTables, EncodeInjectorValue),
+        "Base" => BuildBaseMapPayloads(_workingBaseTable!),
+        // Ignition ids are looked up in the tuning document when there is one, otherwise in the
+        // current document; cell values are rounded and clamped to 0..255.
+        "Ignition" => BuildByteMapPayloads(_workingIgnitionTable!, PfcMapDecoder.GetIgnitionTables(_tuningDocument ?? _currentDocument), static value => (byte)Math.Clamp((int)Math.Round(value), 0, 255)),
+        "IgnitionSecondary" => BuildByteMapPayloads(_workingSecondIgnitionTable!, PfcMapDecoder.GetSecondaryIgnitionTables(_tuningDocument ?? _currentDocument), static value => (byte)Math.Clamp((int)Math.Round(value), 0, 255)),
+        "Vvti" => BuildByteMapPayloads(_workingVvtiTable!, PfcMapDecoder.VvtiTables, static value => (byte)Math.Clamp((int)Math.Round(value), 0, 255)),
+        _ => new Dictionary<byte, byte[]>()
+    };
+
+    /// <summary>
+    /// Merges every working map's payloads by table id; a later map overwrites an earlier one that
+    /// shares an id.
+    /// </summary>
+    private Dictionary<byte, byte[]> BuildAllWorkingMapPayloads()
+    {
+        var byteTables = new Dictionary<byte, byte[]>();
+        foreach (var mapName in new[] { "Injector", "Base", "Ignition", "IgnitionSecondary", "Vvti" })
+        {
+            foreach (var (id, payload) in BuildWorkingMapPayloads(mapName))
+            {
+                byteTables[id] = payload;
+            }
+        }
+
+        return byteTables;
+    }
+
+    /// <summary>
+    /// Puts one working map into the tuning document, replacing its records by table id.
+    /// </summary>
+    private void ApplyWorkingMapToDocument(string mapName) => ApplyPayloadsToTuningDocument(BuildWorkingMapPayloads(mapName));
+
+    /// <summary>
+    /// Puts every working map into the tuning document, replacing their records by table id.
+    /// </summary>
+    private void ApplyAllWorkingMapsToDocument() => ApplyPayloadsToTuningDocument(BuildAllWorkingMapPayloads());
+
+    /// <summary>
+    /// The tuning document is created only when none exists, as a copy of the unit document or an
+    /// empty "Offline edit" document; records whose ids have no payload are kept.
+    /// </summary>
+    private void ApplyPayloadsToTuningDocument(Dictionary<byte, byte[]> payloads)
+    {
+        _tuningDocument ??= _currentDocument is not null ? CloneDocument(_currentDocument, "Offline edit") : new PfcMapDocument { SourceName = "Offline edit" };
+        foreach (var (tableId, payload) in payloads)
+        {
+            _tuningDocument.Records[tableId] = new PfcRecord(tableId, payload, true);
+        }
+    }
+
+    /// <summary>
     /// Encodes every working grid into record payloads and merges them by table id. A map whose
     /// grid is empty or has an unparsable cell adds nothing, and a later map overwrites an earlier
     /// one that shares an id.
     /// </summary>
     private Dictionary<string, string> BuildWorkingMapRecords()
     {
-        var byteTables = new Dictionary<byte, byte[]>();
-        foreach (var (id, payload) in BuildByteMapPayloads(_workingInjectorTable!, PfcMapDecoder.InjectorTables, EncodeInjectorValue))
-        {
-            byteTables[id] = payload;
-        }
-        foreach (var (id, payload) in BuildBaseMapPayloads(_workingBaseTable!))
-        {
-            byteTables[id] = payload;
-        }
-        // Ignition ids are looked up in the tuning document when there is one, otherwise in the
-        // current document; cell values are rounded and clamped to 0..255.
-        foreach (var (id, payload) in BuildByteMapPayloads(_workingIgnitionTable!, PfcMapDecoder.GetIgnitionTables(_tuningDocument ?? _currentDocument), static value => (byte)Math.Clamp((int)Math.Round(value), 0, 255)))
-        {
-            byteTables[id] = payload;
-        }
-        foreach (var (id, payload) in BuildByteMapPayloads(_workingSecondIgnitionTable!, PfcMapDecoder.GetSecondaryIgnitionTables(_tuningDocument ?? _currentDocument), static value => (byte)Math.Clamp((int)Math.Round(value), 0, 255)))
-        {
-            byteTables[id] = payload;
-        }
-        foreach (var (id, payload) in BuildByteMapPayloads(_workingVvtiTable!, PfcMapDecoder.VvtiTables, static value => (byte)Math.Clamp((int)Math.Round(value), 0, 255)))
-        {
-            byteTables[id] = payload;
-        }
+        var byteTables = BuildAllWorkingMapPayloads();
 
         // Keys become two-digit uppercase hex ids and payloads become concatenated hex bytes, for
         // example id 0x0A with bytes 01 FF gives "0A" mapped to "01FF".

@@ -897,19 +897,7 @@ namespace PowerFCTuner
 
             try
             {
-                // Each map kind is encoded into per-table byte payloads, and an unknown name
-                // yields an empty set and the "no valid data" message. The ignition and Vvti
-                // encoders round to the nearest integer, with ties to even, and clamp to 0–255.
-                // For example, 12.6 becomes 13, -3 becomes 0 and 300 becomes 255.
-                var payloads = mapName switch
-                {
-                    "Injector" => BuildByteMapPayloads(_workingInjectorTable, PfcMapDecoder.InjectorTables, EncodeInjectorValue),
-                    "Base" => BuildBaseMapPayloads(_workingBaseTable),
-                    "Ignition" => BuildByteMapPayloads(_workingIgnitionTable, PfcMapDecoder.GetIgnitionTables(_tuningDocument ?? _currentDocument), value => (byte)Math.Clamp((int)Math.Round(value), 0, 255)),
-                    "IgnitionSecondary" => BuildByteMapPayloads(_workingSecondIgnitionTable, PfcMapDecoder.GetSecondaryIgnitionTables(_tuningDocument ?? _currentDocument), value => (byte)Math.Clamp((int)Math.Round(value), 0, 255)),
-                    "Vvti" => BuildByteMapPayloads(_workingVvtiTable, PfcMapDecoder.VvtiTables, value => (byte)Math.Clamp((int)Math.Round(value), 0, 255)),
-                    _ => new Dictionary<byte, byte[]>()
-                };
+                var payloads = BuildWorkingMapPayloads(mapName);
 
                 if (payloads.Count == 0)
                 {

@@ -21,21 +21,25 @@ namespace PowerFCTuner;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Encodes the working grid of one map name into record payloads by table id, with the same
-    /// encoder WriteMapToPfc_Click picks for that name. An empty grid, an unparsable cell or an
-    /// unknown name gives an empty set.
+    /// Encodes the working grid of one map name into record payloads by table id. An empty grid
+    /// or an unparsable cell gives an empty set.
     /// </summary>
-    private Dictionary<byte, byte[]> BuildWorkingMapPayloads(string mapName) => mapName switch
+    private Dictionary<byte, byte[]> BuildWorkingMapPayloads(string mapName)
     {
-        "Injector" => BuildByteMapPayloads(_workingInjectorTable!, PfcMapDecoder.InjectorTables, EncodeInjectorValue),
-        "Base" => BuildBaseMapPayloads(_workingBaseTable!),
-        // Ignition ids are looked up in the tuning document when there is one, otherwise in the
-        // current document; cell values are rounded and clamped to 0..255.
-        "Ignition" => BuildByteMapPayloads(_workingIgnitionTable!, PfcMapDecoder.GetIgnitionTables(_tuningDocument ?? _currentDocument), static value => (byte)Math.Clamp((int)Math.Round(value), 0, 255)),
-        "IgnitionSecondary" => BuildByteMapPayloads(_workingSecondIgnitionTable!, PfcMapDecoder.GetSecondaryIgnitionTables(_tuningDocument ?? _currentDocument), static value => (byte)Math.Clamp((int)Math.Round(value), 0, 255)),
-        "Vvti" => BuildByteMapPayloads(_workingVvtiTable!, PfcMapDecoder.VvtiTables, static value => (byte)Math.Clamp((int)Math.Round(value), 0, 255)),
-        _ => new Dictionary<byte, byte[]>()
-    };
+        // Each map kind is encoded into per-table byte payloads, and an unknown name
+        // yields an empty set and the "no valid data" message. The ignition and Vvti
+        // encoders round to the nearest integer, with ties to even, and clamp to 0–255.
+        // For example, 12.6 becomes 13, -3 becomes 0 and 300 becomes 255.
+        return mapName switch
+        {
+            "Injector" => BuildByteMapPayloads(_workingInjectorTable, PfcMapDecoder.InjectorTables, EncodeInjectorValue),
+            "Base" => BuildBaseMapPayloads(_workingBaseTable),
+            "Ignition" => BuildByteMapPayloads(_workingIgnitionTable, PfcMapDecoder.GetIgnitionTables(_tuningDocument ?? _currentDocument), value => (byte)Math.Clamp((int)Math.Round(value), 0, 255)),
+            "IgnitionSecondary" => BuildByteMapPayloads(_workingSecondIgnitionTable, PfcMapDecoder.GetSecondaryIgnitionTables(_tuningDocument ?? _currentDocument), value => (byte)Math.Clamp((int)Math.Round(value), 0, 255)),
+            "Vvti" => BuildByteMapPayloads(_workingVvtiTable, PfcMapDecoder.VvtiTables, value => (byte)Math.Clamp((int)Math.Round(value), 0, 255)),
+            _ => new Dictionary<byte, byte[]>()
+        };
+    }
 
     /// <summary>
     /// Merges every working map's payloads by table id; a later map overwrites an earlier one that

@@ -312,6 +312,16 @@ public partial class MainWindow : Window
             return false;
         }
 
+        return TryApplySettingsTable(groupName, table, out payloads, out error);
+    }
+
+    /// <summary>
+    /// Applies the edited rows of the given table onto the current payloads of the group's table
+    /// ids, as TryBuildSettingsPayloads does for the group's grid table; the settings window
+    /// passes its own table.
+    /// </summary>
+    private bool TryApplySettingsTable(string groupName, DataTable table, out Dictionary<byte, byte[]> payloads, out string error)
+    {
         IEnumerable<byte> tableIds = GetSettingTableNames(groupName).Keys;
         Dictionary<byte, byte[]> existingPayloads = PfcSettingsDecoder.GetExistingPayloads(GetSettingsSourceDocument(), tableIds);
         if (!PfcSettingsDecoder.TryApplyParsedTable(table, existingPayloads, out payloads, out error))

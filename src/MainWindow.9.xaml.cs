@@ -17,97 +17,155 @@ namespace PowerFCTuner;
 
 public partial class MainWindow : Window
 {
-    private async void ReadSettings(object sender, RoutedEventArgs e)
+    /// <summary>
+    /// Opens one settings group in a modal window, on a table parsed from the settings source
+    /// document with the group's layout. Read and Write reach the unit for the group's tables
+    /// only; edits stay in the window's table until they are written.
+    /// </summary>
+    private void ShowSettingsWindow(string groupName)
     {
-        if (!_isOnline || string.IsNullOrWhiteSpace(_selectedPort))
+        var title = GetSettingsGroupTitle(groupName);
+        var workingTable = PfcSettingsDecoder.CreateParsedTable(GetSettingsSourceDocument(), GetSettingTableNames(groupName).Keys);
+        var changed = false;
+        var savedOrWritten = false;
+        var settingsPanel = new WrapPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(6) };
+        var readButton = CreateInlineSettingsButton("Read", 90);
+        var writeButton = CreateInlineSettingsButton("Write", 90);
+        readButton.Margin = new Thickness(0, 0, 6, 0);
+        readButton.Click += ReadSettings;
+        writeButton.Click += WriteSettings;
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(6) };
+        buttons.Children.Add(readButton);
+        buttons.Children.Add(writeButton);
+        var layout = new StackPanel();
+        layout.Children.Add(buttons);
+        layout.Children.Add(settingsPanel);
+        // The window grows with its content up to the work area; past that the panel wraps and
+        // the view scrolls.
+        var window = new Window
         {
-            StatusText.Text = "Read maps from the PFC first.";
-            return;
+            Title = title + " Settings",
+            Owner = this,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            SizeToContent = SizeToContent.WidthAndHeight,
+            MaxWidth = SystemParameters.WorkArea.Width,
+            MaxHeight = SystemParameters.WorkArea.Height,
+            Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(248, 250, 252)),
+            Content = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = layout }
+        };
+        // Edits live only in this window's table, so closing with unwritten changes asks first.
+        window.Closing += (_, args) => args.Cancel = changed && MessageBox.Show(window,
+            "Close without writing the changed " + title + " settings?",
+            title,
+            MessageBoxButton.YesNo,
+            MessageBoxImage.Question) != MessageBoxResult.Yes;
+        PopulateSettings();
+        window.ShowDialog();
+        // After a write the Settings tab is drawn again from the documents the read-back went to.
+        if (savedOrWritten)
+        {
+            RefreshSettingsGrids();
         }
 
-        // Captured before StopLiveMonitoringAsync runs, so the finally block knows whether
-        // monitoring was active before this read.
-        var resumeLiveMonitor = _monitorCts != null;
-        try
+        // Draws the window's table with the group's layout; an edit in it marks a change.
+        void PopulateSettings()
         {
-            await StopLiveMonitoringAsync();
-            SetReadBusy(true, $"Reading {title} settings...");
-            // Progress<T> posts its callbacks to the synchronization context captured at
-            // construction, so the bar is updated on the UI thread.
-            var displayProgress = new Progress<int>(value => ReadProgressBar.Value = value);
-            // Only the tables named for this group are requested, and CancellationToken.None means
-            // the read either finishes or throws.
-            var document = await _serialReader.ReadTableIdsAsync(
-                _selectedPort,
-                _baudRate,
-                requestVerbose: false,
-                tableNames: GetSettingTableNames(groupName),
-                progress: displayProgress,
-                ct: CancellationToken.None);
-            MergeDocumentRecords(document);
-            // The parsed table is built from _currentDocument after the merge, restricted to this
-            // group's table names.
-            workingTable = PfcSettingsDecoder.CreateParsedTable(_currentDocument, GetSettingTableNames(groupName).Keys);
-            changed = false;
-            PopulateSettings();
-            StatusText.Text = $"{title} settings read.";
-        }
-        catch (Exception ex)
-        {
-            ShowComPortError($"{title} settings read", ex);
-        }
-        finally
-        {
-            // Passes the current status text back in, so the message left by the try or catch
-            // stays visible when the busy state clears.
-            SetReadBusy(false, StatusText.Text);
-            ReadProgressBar.Value = 0;
-            if (resumeLiveMonitor && _isOnline && !string.IsNullOrWhiteSpace(_selectedPort))
-                StartLiveMonitoring();
-        }
-    }
-
-    private async void WriteSettings(object sender, RoutedEventArgs e)
-    {
-        if (!_isOnline || string.IsNullOrWhiteSpace(_selectedPort))
-            return;
-        // Patches are built and checked before any serial work, so an invalid table shows its
-        // error without pausing monitoring or touching the port.
-        if (!TryApplySettingsTable(groupName, workingTable, out var patches, out var error))
-        {
-            StatusText.Text = error;
-            return;
+            RenderSettingsPanel(settingsPanel, workingTable, groupName);
+            workingTable.ColumnChanged += (_, _) => changed = true;
         }
 
-        var resumeLiveMonitor = _monitorCts != null;
-        try
+        async void ReadSettings(object sender, RoutedEventArgs e)
         {
-            await StopLiveMonitoringAsync();
-            SetReadBusy(true, $"Writing {title} settings...");
-            var displayProgress = new Progress<int>(value => ReadProgressBar.Value = value);
-            var document = await _serialReader.WriteTableIdsAsync(
-                _selectedPort,
-                _baudRate,
-                requestVerbose: false,
-                patches: patches,
-                tableNames: GetSettingTableNames(groupName),
-                progress: displayProgress,
-                ct: CancellationToken.None);
-            MergeDocumentRecords(document);
-            savedOrWritten = true;
-            changed = false;
-            StatusText.Text = $"{title} settings written.";
+            if (!_isOnline || string.IsNullOrWhiteSpace(_selectedPort))
+            {
+                StatusText.Text = "Read maps from the PFC first.";
+                return;
+            }
+
+            // Captured before StopLiveMonitoringAsync runs, so the finally block knows whether
+            // monitoring was active before this read.
+            var resumeLiveMonitor = _monitorCts != null;
+            try
+            {
+                await StopLiveMonitoringAsync();
+                SetBusy(true, $"Reading {title} settings...");
+                // Progress<T> posts its callbacks to the synchronization context captured at
+                // construction, so the bar is updated on the UI thread.
+                var displayProgress = new Progress<int>(value => ReadProgressBar.Value = value);
+                // Only the tables named for this group are requested, and CancellationToken.None means
+                // the read either finishes or throws.
+                var document = await _serialReader.ReadTableIdsAsync(
+                    _selectedPort,
+                    _baudRate,
+                    evenParity: false,
+                    tableNames: GetSettingTableNames(groupName),
+                    progress: displayProgress,
+                    cancellationToken: CancellationToken.None);
+                MergeDocumentRecords(document);
+                // The parsed table is built from _currentDocument after the merge, restricted to this
+                // group's table names.
+                workingTable = PfcSettingsDecoder.CreateParsedTable(_currentDocument, GetSettingTableNames(groupName).Keys);
+                changed = false;
+                PopulateSettings();
+                StatusText.Text = $"{title} settings read.";
+            }
+            catch (Exception ex)
+            {
+                ShowComPortError($"{title} settings read", ex);
+            }
+            finally
+            {
+                // Passes the current status text back in, so the message left by the try or catch
+                // stays visible when the busy state clears.
+                SetBusy(false, StatusText.Text);
+                ReadProgressBar.Value = 0;
+                if (resumeLiveMonitor && _isOnline && !string.IsNullOrWhiteSpace(_selectedPort))
+                    StartLiveMonitoring();
+            }
         }
-        catch (Exception ex)
+
+        async void WriteSettings(object sender, RoutedEventArgs e)
         {
-            ShowComPortError($"{title} settings write", ex);
-        }
-        finally
-        {
-            SetReadBusy(false, StatusText.Text);
-            ReadProgressBar.Value = 0;
-            if (resumeLiveMonitor && _isOnline && !string.IsNullOrWhiteSpace(_selectedPort))
-                StartLiveMonitoring();
+            if (!_isOnline || string.IsNullOrWhiteSpace(_selectedPort))
+                return;
+            // Patches are built and checked before any serial work, so an invalid table shows its
+            // error without pausing monitoring or touching the port.
+            if (!TryApplySettingsTable(groupName, workingTable, out var patches, out var error))
+            {
+                StatusText.Text = error;
+                return;
+            }
+
+            var resumeLiveMonitor = _monitorCts != null;
+            try
+            {
+                await StopLiveMonitoringAsync();
+                SetBusy(true, $"Writing {title} settings...");
+                var displayProgress = new Progress<int>(value => ReadProgressBar.Value = value);
+                var document = await _serialReader.WriteTableIdsAsync(
+                    _selectedPort,
+                    _baudRate,
+                    evenParity: false,
+                    payloads: patches,
+                    tableNames: GetSettingTableNames(groupName),
+                    progress: displayProgress,
+                    cancellationToken: CancellationToken.None);
+                MergeDocumentRecords(document);
+                savedOrWritten = true;
+                changed = false;
+                StatusText.Text = $"{title} settings written.";
+            }
+            catch (Exception ex)
+            {
+                ShowComPortError($"{title} settings write", ex);
+            }
+            finally
+            {
+                SetBusy(false, StatusText.Text);
+                ReadProgressBar.Value = 0;
+                if (resumeLiveMonitor && _isOnline && !string.IsNullOrWhiteSpace(_selectedPort))
+                    StartLiveMonitoring();
+            }
         }
     }
 

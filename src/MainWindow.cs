@@ -18,6 +18,42 @@ namespace PowerFCTuner
     public partial class MainWindow : Window
     {
         /// <summary>
+        /// One settings table of a group: the table id sent and stored, and the name its read goes
+        /// by.
+        /// </summary>
+        private sealed record SettingSpec(byte Id, string Name);
+
+        /// <summary>
+        /// Group key to the settings tables read, written and shown together, with the names of the
+        /// reader's read list. Both ids of an alias pair are listed; the decoder shows one of them.
+        /// </summary>
+        private static readonly IReadOnlyDictionary<string, SettingSpec[]> SettingGroups = new Dictionary<string, SettingSpec[]>
+        {
+            ["EngineLimits"] = new SettingSpec[] { new(0xB8, "Fuel Setup B8"), new(0xD4, "Rev Idle Alias"), new(0x8A, "Map Reference") },
+            ["FuelAirflow"] = new SettingSpec[]
+            {
+                new(0x8D, "Fuel Injectors"), new(0x8E, "Cranking"), new(0xD2, "Cranking Alias"), new(0x8F, "Water Temp Correction"),
+                new(0xD3, "Water Temp Correction Alias"), new(0x92, "Inj Primary Lag vs Battery"), new(0x93, "Accelerate Inject"),
+                new(0xD1, "Accelerate Inject Alias"), new(0x94, "Injector vs Accel TPS"), new(0xB9, "Injector vs Air Temp"),
+                new(0xBA, "Injector vs TPS"), new(0x9F, "Injector Secondary Lag vs Battery")
+            },
+            ["Airflow"] = new SettingSpec[]
+            {
+                new(0xCE, "Air Flow"), new(0xA0, "Airflow Setup 1"), new(0xA1, "Airflow Setup 2"), new(0xA2, "Airflow Setup 3"),
+                new(0xA3, "Airflow Setup 4"), new(0xA4, "Airflow Setup 5"), new(0xA5, "Airflow Setup 6")
+            },
+            ["WarningsFeedback"] = new SettingSpec[] { new(0xBC, "PIM Scale and Offset") },
+            ["SystemOther"] = new SettingSpec[] { new(0xF3, "Init Platform"), new(0xF5, "Version Number") },
+            ["IgnitionCorrection"] = new SettingSpec[]
+            {
+                new(0x96, "Ignition vs Air Temp Cold"), new(0x98, "Ignition vs Water Temp"), new(0x9A, "Ignition vs Air Temp Warm"),
+                new(0x9B, "Leading Ignition vs RPM"), new(0x9C, "Ignition vs Battery Voltage"), new(0x9D, "Boost vs Ignition S.F."),
+                new(0xBB, "Ignition vs TPS")
+            },
+            ["FunctionSelect"] = new SettingSpec[] { new(0xD6, "Warning and Control Strings and Flags"), new(0xAD, "Tuner String"), new(0xAB, "Boost Control") }
+        };
+
+        /// <summary>
         /// Reports true as soon as one map's delta table holds any data. Any stops at the first
         /// hit, so the order of the names only affects how many delta tables get built, not the
         /// result.
@@ -383,6 +419,241 @@ namespace PowerFCTuner
 
             row.Children.Add(BuildSettingsGroup(header ?? sectionKey, BuildSettingsSectionContent(sectionKey, rows), minWidth, maxWidth));
             rowsBySection.Remove(sectionKey);
+        }
+
+        /// <summary>
+        /// Wraps one section's content in the same GroupBox the generic layout uses, within the
+        /// width range the layout picks for it.
+        /// </summary>
+        private static GroupBox BuildSettingsGroup(string header, UIElement content, double minWidth, double maxWidth)
+        {
+            return new GroupBox
+            {
+                Header = header,
+                Margin = new Thickness(2, 2, 6, 6),
+                Padding = new Thickness(6),
+                MinWidth = minWidth,
+                MaxWidth = maxWidth,
+                FontWeight = FontWeights.SemiBold,
+                Content = content
+            };
+        }
+
+        /// <summary>
+        /// One label, value box and unit per row, in list order. The columns size to their
+        /// content, so a Notes line gets the width its wide box spans.
+        /// </summary>
+        private Grid BuildSingleValueSettingsGrid(IReadOnlyList<DataRowView> rows)
+        {
+            var grid = new Grid { Margin = new Thickness(0, 2, 0, 0) };
+            for (var column = 0; column < 3; column++)
+            {
+                grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            }
+
+            foreach (var row in rows)
+            {
+                grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                AddSettingRow(grid, row, grid.RowDefinitions.Count - 1);
+            }
+
+            return grid;
+        }
+
+        /// <summary>
+        /// Temperature rows such as "+80C" under a Temp header, labelled without the leading '+',
+        /// with the value box under valueHeader and the unit beside it.
+        /// </summary>
+        private Grid BuildTemperatureSingleValueGrid(IReadOnlyList<DataRowView> rows, string valueHeader)
+        {
+            var grid = CreatePairSettingsGrid(86, 92, 40);
+            AddPairHeader(grid, "Temp", 0);
+            AddPairHeader(grid, valueHeader, 1);
+            foreach (var row in rows)
+            {
+                var rowIndex = grid.RowDefinitions.Count;
+                grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                AddPairLabel(grid, FormatTemperatureLabel(row["Label"]?.ToString() ?? ""), rowIndex);
+                AddSettingValueBox(grid, row, rowIndex, 1);
+                AddUnitLabel(grid, row, rowIndex, 2);
+            }
+
+            return grid;
+        }
+
+        /// <summary>
+        /// "Temp n" and "Retard n" pairs for n from 1 to count, with their units in the headers.
+        /// </summary>
+        private Grid BuildTemperatureRetardGrid(IReadOnlyList<DataRowView> rows, int count)
+            => BuildIndexedPairGrid(rows, "Temp", "Retard", "Temp (C)", "Retard (deg)", count);
+
+        /// <summary>
+        /// T1 (+60C) to T4 (-30C), one retard each.
+        /// </summary>
+        private Grid BuildIgnitionWaterTempCoolGrid(IReadOnlyList<DataRowView> rows)
+            => BuildTemperatureSingleValueGrid(rows, "Retard");
+
+        /// <summary>
+        /// One adjustment per RPM point, as labelled.
+        /// </summary>
+        private Grid BuildIgnitionDwellGrid(IReadOnlyList<DataRowView> rows)
+            => BuildSingleValueSettingsGrid(rows);
+
+        /// <summary>
+        /// Label, compact value box and unit per row, in three fixed-width columns.
+        /// </summary>
+        private Grid BuildCompactSingleValueGrid(IReadOnlyList<DataRowView> rows, double labelWidth, double valueWidth, double unitWidth)
+        {
+            var grid = CreatePairSettingsGrid(labelWidth, valueWidth, unitWidth);
+            foreach (var row in rows)
+            {
+                var rowIndex = grid.RowDefinitions.Count;
+                grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                AddPairLabel(grid, row["Label"]?.ToString() ?? "", rowIndex);
+                AddCompactSettingValueBox(grid, row, rowIndex, 1, false);
+                AddUnitLabel(grid, row, rowIndex, 2);
+            }
+
+            return grid;
+        }
+
+        /// <summary>
+        /// Low and high load corrections side by side per temperature, then the two load levels.
+        /// </summary>
+        private Grid BuildWaterTempCorrectionGrid(IReadOnlyList<DataRowView> rows)
+            => BuildKeyedPairGrid(rows, "Low Load", "High Load", "Temp", "Low Load", "High Load");
+
+        /// <summary>
+        /// Amount and decay side by side per RPM point.
+        /// </summary>
+        private Grid BuildAccelerationInjectorGrid(IReadOnlyList<DataRowView> rows)
+            => BuildKeyedPairGrid(rows, "Amount", "Decay", "", "Amount (ms)", "Decay (s)");
+
+        /// <summary>
+        /// Pairs each row whose label contains firstMatch with the row containing secondMatch that
+        /// reads the same once its match is removed, one line per pair in list order: "+80C Low
+        /// Load" and "+80C High Load" share the line "80C", "Low Load Level" and "High Load Level"
+        /// the line "Level".
+        /// </summary>
+        private Grid BuildKeyedPairGrid(IReadOnlyList<DataRowView> rows, string firstMatch, string secondMatch, string keyHeader, string firstHeader, string secondHeader)
+        {
+            var grid = CreatePairSettingsGrid(86, 92, 92);
+            AddPairHeader(grid, keyHeader, 0);
+            AddPairHeader(grid, firstHeader, 1);
+            AddPairHeader(grid, secondHeader, 2);
+            static string KeyOf(DataRowView row, string match) => (row["Label"]?.ToString() ?? "").Replace(match, "").Trim();
+            foreach (var first in rows.Where(row => (row["Label"]?.ToString() ?? "").Contains(firstMatch)))
+            {
+                var key = KeyOf(first, firstMatch);
+                var second = rows.FirstOrDefault(row => (row["Label"]?.ToString() ?? "").Contains(secondMatch) && KeyOf(row, secondMatch) == key);
+                var rowIndex = grid.RowDefinitions.Count;
+                grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                AddPairLabel(grid, FormatTemperatureLabel(key), rowIndex);
+                AddSettingValueBox(grid, first, rowIndex, 1);
+                if (second != null)
+                {
+                    AddSettingValueBox(grid, second, rowIndex, 2);
+                }
+            }
+
+            return grid;
+        }
+
+        /// <summary>
+        /// The O2 feedback / injector correction setting with its value box.
+        /// </summary>
+        private Grid BuildO2FeedbackGrid(IReadOnlyList<DataRowView> rows)
+            => BuildSingleValueSettingsGrid(rows);
+
+        /// <summary>
+        /// The selected option, the five option names and the voltage percentages, as labelled.
+        /// </summary>
+        private Grid BuildAirflowSelectionGrid(IReadOnlyList<DataRowView> rows)
+            => BuildSingleValueSettingsGrid(rows);
+
+        /// <summary>
+        /// The 32 points of the voltage curve and the five airflow curves as columns, in compact
+        /// boxes. Labels are matched exactly ("Airflow 2 01"), since an indexed match would also
+        /// take "Airflow 2 01" for index 2.
+        /// </summary>
+        private Grid BuildAirflowCurveGrid(IReadOnlyList<DataRowView> rows)
+        {
+            var prefixes = new[] { "Voltage", "Airflow 1", "Airflow 2", "Airflow 3", "Airflow 4", "Airflow 5" };
+            var grid = CreatePairSettingsGrid(34, 62, 62);
+            for (var column = 2; column < prefixes.Length; column++)
+            {
+                grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(62) });
+            }
+
+            for (var column = 0; column < prefixes.Length; column++)
+            {
+                AddPairHeader(grid, prefixes[column], column + 1);
+            }
+
+            for (var index = 1; index <= 32; index++)
+            {
+                var number = index.ToString("00", CultureInfo.InvariantCulture);
+                var cells = prefixes.Select(prefix => FindSettingByLabel(rows, prefix + " " + number)).ToArray();
+                if (cells.All(cell => cell == null))
+                {
+                    continue;
+                }
+
+                var rowIndex = grid.RowDefinitions.Count;
+                grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                AddPairLabel(grid, number, rowIndex);
+                for (var column = 0; column < cells.Length; column++)
+                {
+                    if (cells[column] != null)
+                    {
+                        AddCompactSettingValueBox(grid, cells[column], rowIndex, column + 1, column == 0);
+                    }
+                }
+            }
+
+            return grid;
+        }
+
+        /// <summary>
+        /// Boost and duty side by side for options 1 to 4, then the selected option.
+        /// </summary>
+        private Grid BuildBoostControlGrid(IReadOnlyList<DataRowView> rows)
+        {
+            var grid = BuildIndexedPairGrid(rows, "Boost", "Duty", "Boost", "Duty (%)", 4, "Option");
+            var selected = FindSettingByLabel(rows, "Selected Option");
+            if (selected != null)
+            {
+                grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                AddSettingRow(grid, selected, grid.RowDefinitions.Count - 1);
+            }
+
+            return grid;
+        }
+
+        /// <summary>
+        /// A table holding Air Flow or Air Flow Curves rows is an airflow table, whatever group it
+        /// was parsed for.
+        /// </summary>
+        private static bool IsAirflowSettingsTable(DataTable table)
+        {
+            return table.Rows.Cast<DataRow>().Any(row => row["Section"]?.ToString() is "Air Flow" or "Air Flow Curves");
+        }
+
+        /// <summary>
+        /// Airflow layout: one box per section in first-seen order, wide enough for the six curve
+        /// columns.
+        /// </summary>
+        private void BuildAirflowSettingsPanel(WrapPanel panel, DataTable table)
+        {
+            var groups = table
+                .DefaultView
+                .Cast<DataRowView>()
+                .Where(row => !IsHiddenSettingsRow(row))
+                .GroupBy(row => row["Section"]?.ToString() ?? "Settings");
+            foreach (var group in groups)
+            {
+                panel.Children.Add(BuildSettingsGroup(group.Key, BuildSettingsSectionContent(group.Key, group.ToList()), 250, 480));
+            }
         }
 
         /// <summary>

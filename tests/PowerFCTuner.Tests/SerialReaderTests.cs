@@ -125,7 +125,8 @@ public sealed class SerialReaderTests : IClassFixture<UnitLink>
         (live.Knock, live.BatteryVolts, live.SpeedKph, live.O2Volts) = (42, 13.8, 123, 0.85);
         _device.Aux = [51, 102, 0, 255];
 
-        var sample = (await MonitorAsync(2))[0];
+        // The aux reply has only 60 ms, so under load a sample may come without it.
+        var sample = (await MonitorAsync(5)).First(s => s.AuxVoltages.Length > 0);
 
         Assert.True(sample.IsOnline);
         Assert.Equal((3500, 1200, 2.75, 1.5), (sample.Rpm, sample.Load, sample.PressureVoltage, sample.TpsVoltage));

@@ -31,10 +31,11 @@ public partial class MainWindow : Window
     /// </summary>
     private void RescaleWorkingMaps(ushort newMaxLoad, ushort newMaxRpm, bool rescaleLoad, bool rescaleRpm)
     {
-        // Reuses the existing tuning document if there is one. Otherwise it clones the current
+        // Reuses the existing tuning document if there is one apart from the unit document
+        // (LoadDocument starts them as one object). Otherwise it clones the current
         // document, or starts an empty one when nothing is loaded, so the rescale never edits
         // _currentDocument in place.
-        var oldDocument = _tuningDocument ?? (_currentDocument == null ? new PfcMapDocument { SourceName = "Re-scaled edit" } : CloneDocument(_currentDocument, "Re-scaled edit"));
+        var oldDocument = _tuningDocument is not null && !ReferenceEquals(_tuningDocument, _currentDocument) ? _tuningDocument : (_currentDocument == null ? new PfcMapDocument { SourceName = "Re-scaled edit" } : CloneDocument(_currentDocument, "Re-scaled edit"));
         _tuningDocument = oldDocument;
         // Axes are read from the working grids before any table is replaced, so interpolation
         // starts from the axes the user last saw.

@@ -70,12 +70,15 @@ public partial class MainWindow : Window
     private void ApplyAllWorkingMapsToDocument() => ApplyPayloadsToTuningDocument(BuildAllWorkingMapPayloads());
 
     /// <summary>
-    /// The tuning document is created only when none exists, as a copy of the unit document or an
-    /// empty "Offline edit" document; records whose ids have no payload are kept.
+    /// The tuning document is created when none exists, or while it is still the unit document
+    /// itself, as a copy of the unit document or an empty "Offline edit" document; records whose
+    /// ids have no payload are kept.
     /// </summary>
+    [System.Diagnostics.CodeAnalysis.MemberNotNull(nameof(_tuningDocument))]
     private void ApplyPayloadsToTuningDocument(Dictionary<byte, byte[]> payloads)
     {
-        _tuningDocument ??= _currentDocument is not null ? CloneDocument(_currentDocument, "Offline edit") : new PfcMapDocument { SourceName = "Offline edit" };
+        if (_tuningDocument is null || ReferenceEquals(_tuningDocument, _currentDocument))
+            _tuningDocument = _currentDocument is not null ? CloneDocument(_currentDocument, "Offline edit") : new PfcMapDocument { SourceName = "Offline edit" };
         foreach (var (tableId, payload) in payloads)
         {
             _tuningDocument.Records[tableId] = new PfcRecord(tableId, payload, true);

@@ -143,16 +143,12 @@ public partial class MainWindow
             return;
         }
 
-        // The tuning document is created only when none exists. It starts as a copy of the unit
-        // document when one is loaded, and as an empty "Offline edit" document otherwise. An
-        // existing tuning document is reused as it is.
-        _tuningDocument ??= _currentDocument is not null ? CloneDocument(_currentDocument, "Offline edit") : new PfcMapDocument { SourceName = "Offline edit" };
-        foreach (var (tableId, payload) in payloads)
-        {
-            // Records are replaced by table id, so saving the same group twice leaves one record
-            // per table.
-            _tuningDocument.Records[tableId] = new PfcRecord(tableId, payload, true);
-        }
+        // The tuning document is created when none exists or while it is still the unit document.
+        // It starts as a copy of the unit document when one is loaded, and as an empty "Offline
+        // edit" document otherwise. Any other tuning document is reused as it is.
+        // Records are replaced by table id, so saving the same group twice leaves one record
+        // per table.
+        ApplyPayloadsToTuningDocument(payloads);
 
         var groupTable = GetSettingsDataTable(groupName);
         if (groupTable is not null)

@@ -132,11 +132,15 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Keeps the session JSON as the last-session copy that the next start offers to load.
+    /// Keeps the session JSON as the last-session copy that the next start offers to load. The map
+    /// files are written again beside the copy and named in it, as LoadSession looks for them there.
     /// </summary>
-    private static void SaveLastSessionCopy(string json)
+    private void SaveLastSessionCopy(string json)
     {
-        File.WriteAllText(GetAppDataPath(LastSessionFileName), json);
+        var path = GetAppDataPath(LastSessionFileName);
+        var session = JsonSerializer.Deserialize<PfcSession>(json)!;
+        SaveSessionArtifacts(path, session);
+        File.WriteAllText(path, JsonSerializer.Serialize(session, new JsonSerializerOptions { WriteIndented = true }));
     }
 
     /// <summary>
@@ -149,9 +153,7 @@ public partial class MainWindow : Window
         {
             CommitPendingGridEdits();
             ApplyAllWorkingMapsToDocument();
-            var session = CreateSession();
-            SaveSessionArtifacts(GetAppDataPath(LastSessionFileName), session);
-            SaveLastSessionCopy(JsonSerializer.Serialize(session, new JsonSerializerOptions { WriteIndented = true }));
+            SaveLastSessionCopy(JsonSerializer.Serialize(CreateSession(), new JsonSerializerOptions { WriteIndented = true }));
         }
         catch (Exception ex)
         {

@@ -352,6 +352,7 @@ public partial class MainWindow : Window
             "Airflow" => _airflowSettingsTable,
             "WarningsFeedback" => _warningsSettingsTable,
             "SystemOther" => _systemSettingsTable,
+            "FunctionSelect" => _functionSelectSettingsTable,
             _ => null
         };
     }
@@ -450,12 +451,14 @@ public partial class MainWindow : Window
         {
             ClearPfcMapDisplays();
             RawTablesGrid.ItemsSource = PfcMapDecoder.CreateRawTable(_currentDocument).DefaultView;
+            RefreshRawDataWindow();
             RefreshSettingsGrids();
         }
         else
         {
             ClearPfcMapDisplays();
             RawTablesGrid.ItemsSource = PfcMapDecoder.CreateRawTable(null).DefaultView;
+            RefreshRawDataWindow();
             RefreshSettingsGrids();
         }
 

@@ -192,6 +192,7 @@ public partial class MainWindow
         SetMapGrid(BaseGrid, baseFuel);
         SetMapGrid(VvtiGrid, vvti);
         RawTablesGrid.ItemsSource = PfcMapDecoder.CreateRawTable(document).DefaultView;
+        RefreshRawDataWindow();
         RefreshIgnitionGrid();
         RefreshSettingsGrids();
 

@@ -80,7 +80,7 @@ namespace PowerFCTuner
         }
 
         /// <summary>
-        /// All five tables are parsed before any panel is rendered. The tables are stored in
+        /// All six tables are parsed before any panel is rendered. The tables are stored in
         /// fields, so later edits made through the rendered controls, such as the injector Populate
         /// button, land in these same table objects. The keys of each group's setting-name map
         /// decide which settings go into that group's table.
@@ -93,11 +93,13 @@ namespace PowerFCTuner
             _airflowSettingsTable = PfcSettingsDecoder.CreateParsedTable(settingsDocument, GetSettingTableNames("Airflow").Keys);
             _warningsSettingsTable = PfcSettingsDecoder.CreateParsedTable(settingsDocument, GetSettingTableNames("WarningsFeedback").Keys);
             _systemSettingsTable = PfcSettingsDecoder.CreateParsedTable(settingsDocument, GetSettingTableNames("SystemOther").Keys);
+            _functionSelectSettingsTable = PfcSettingsDecoder.CreateParsedTable(settingsDocument, GetSettingTableNames("FunctionSelect").Keys);
             RenderSettingsPanel(EngineSettingsPanel, _engineSettingsTable, "EngineLimits");
             RenderSettingsPanel(FuelAirflowSettingsPanel, _fuelAirflowSettingsTable, "FuelAirflow");
             RenderSettingsPanel(AirflowSettingsPanel, _airflowSettingsTable, "Airflow");
             RenderSettingsPanel(WarningsSettingsPanel, _warningsSettingsTable, "WarningsFeedback");
             RenderSettingsPanel(SystemSettingsPanel, _systemSettingsTable, "SystemOther");
+            RenderSettingsPanel(FunctionSelectSettingsPanel, _functionSelectSettingsTable, "FunctionSelect");
         }
 
         /// <summary>

@@ -69,6 +69,7 @@ public partial class MainWindow : Window
     private DataTable? _airflowSettingsTable;
     private DataTable? _warningsSettingsTable;
     private DataTable? _systemSettingsTable;
+    private DataTable? _functionSelectSettingsTable;
     private string? _selectedPort;
     private bool _suppressInjectorToggle;
     private bool _suppressIgnitionAutotuneWarnings;

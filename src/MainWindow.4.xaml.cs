@@ -645,8 +645,9 @@ namespace PowerFCTuner
 
         /// <summary>
         /// The button's Tag names a grid and a delta separated by a colon. For example,
-        /// "AfrGrid:0.5" adds 0.5 to the selected AfrGrid cells. Malformed tags and unknown grid
-        /// names are ignored.
+        /// "AfrGrid:0.5" adds 0.5 to the selected AfrGrid cells, while a trailing % changes each
+        /// cell by that percent of its own value: "TuningBaseGrid:5%" multiplies by 1.05.
+        /// Malformed tags and unknown grid names are ignored.
         /// </summary>
         private void AdjustSelectedCells_Click(object sender, RoutedEventArgs e)
         {
@@ -656,7 +657,8 @@ namespace PowerFCTuner
             }
 
             var parts = tag.Split(':');
-            if (parts.Length != 2 || !double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var delta))
+            var percent = tag.EndsWith('%');
+            if (parts.Length != 2 || !double.TryParse(parts[1].TrimEnd('%'), NumberStyles.Float, CultureInfo.InvariantCulture, out var delta))
             {
                 return;
             }
@@ -674,14 +676,15 @@ namespace PowerFCTuner
                 return;
             }
 
-            ApplyDeltaToSelectedCells(grid, delta);
+            ApplyDeltaToSelectedCells(grid, delta, percent);
         }
 
         /// <summary>
-        /// Adds delta to each selected cell, or to the current cell, then restores the selection
-        /// and refreshes the map-updates notice.
+        /// Adds delta to each selected cell, or to the current cell (with percent, changes it by
+        /// delta percent of its own value), then restores the selection and refreshes the
+        /// map-updates notice.
         /// </summary>
-        private void ApplyDeltaToSelectedCells(DataGrid grid, double delta)
+        private void ApplyDeltaToSelectedCells(DataGrid grid, double delta, bool percent = false)
         {
             var targets = GetSelectedOrCurrentCells(grid, false);
             if (!CanModifyCells(grid, targets, true))
@@ -720,7 +723,7 @@ namespace PowerFCTuner
                 // An unparseable cell reads as 0, so its result is just the delta. For example,
                 // 14.70 with delta -0.1 gives 14.6 before FormatAdjustedValue formats it.
                 _ = double.TryParse(row.Row[header]?.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var currentValue);
-                var adjusted = currentValue + delta;
+                var adjusted = percent ? currentValue * (1 + delta / 100) : currentValue + delta;
                 row.Row[header] = FormatAdjustedValue(grid, adjusted);
             }
 

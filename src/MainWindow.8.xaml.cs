@@ -91,7 +91,9 @@ public partial class MainWindow
     /// <summary>
     /// Runs on every live frame, so it only reads state. A start button stays enabled while its run
     /// is on so that it can stop it; monitoring needs the unit online with maps read. Tabs and write
-    /// buttons follow the documents and the working tables. The read buttons are left to SetBusy.
+    /// buttons follow the documents and the working tables. The read buttons are left to SetBusy,
+    /// and the autotune check line to the places that refresh it, so an offline frame's
+    /// "Waiting for live data" stays.
     /// </summary>
     private void UpdateUiState()
     {
@@ -110,7 +112,6 @@ public partial class MainWindow
         WriteVvtiButton.IsEnabled = TuningVvtiMapTab.IsEnabled = HasData(_workingVvtiTable);
         WriteAllTuningMapsButton.IsEnabled = WriteInjectorButton.IsEnabled || WriteBaseButton.IsEnabled
             || WriteIgnitionButton.IsEnabled || WriteSecondIgnitionButton.IsEnabled || WriteVvtiButton.IsEnabled;
-        RefreshAutotuneCheckStatus();
     }
 
     /// <summary>

@@ -377,6 +377,12 @@ public partial class MainWindow
         foreach (var (tableId, record) in groupDocument.Records)
         {
             _currentDocument.Records[tableId] = record;
+
+            // A separate tuning copy takes the unit's reply too, so panels drawn from it show what the unit sent.
+            if (_tuningDocument is not null && !ReferenceEquals(_tuningDocument, _currentDocument))
+            {
+                _tuningDocument.Records[tableId] = record;
+            }
         }
 
         _currentDocument.ReadResults.RemoveAll(existing => groupDocument.ReadResults.Any(incoming => incoming.TableId == existing.TableId));

@@ -378,8 +378,9 @@ public partial class MainWindow
         {
             _currentDocument.Records[tableId] = record;
 
-            // A separate tuning copy takes the unit's reply too, so panels drawn from it show what the unit sent.
-            if (_tuningDocument is not null && !ReferenceEquals(_tuningDocument, _currentDocument))
+            // A separate tuning copy takes the unit's reply too, so panels drawn from it show what
+            // the unit sent. While the two are one object this sets the same entry again.
+            if (_tuningDocument is not null)
             {
                 _tuningDocument.Records[tableId] = record;
             }

@@ -319,12 +319,15 @@ namespace PowerFCTuner
                 _loggedKnockTable.Rows[row][col] = newKnock.ToString("0", CultureInfo.InvariantCulture);
             }
 
-            // The correction uses the median error ratio. The count is stored so the same cell is
-            // not corrected again until enough newer samples arrive.
-            if (_autoTuningActive && CanFuelAutoTune() && ShouldApplyAutotuneCorrection(row, col, sampleCount))
+            // The correction uses the median error ratio. It counts every sample the cell has
+            // accepted, not the trimmed list, so the count keeps growing once the list is full. The
+            // count is stored so the same cell is not corrected again until enough newer samples
+            // arrive.
+            var acceptedTotal = _totalAcceptedAfrSampleCounts.GetValueOrDefault(cellKey);
+            if (_autoTuningActive && CanFuelAutoTune() && ShouldApplyAutotuneCorrection(row, col, acceptedTotal))
             {
                 ApplyFuelAutotuneToWorkingBaseCell(row, col, filteredRatio);
-                _lastAppliedAutotuneSampleCounts[cellKey] = sampleCount;
+                _lastAppliedAutotuneSampleCounts[cellKey] = acceptedTotal;
                 QueueLiveAutotuneBaseMapWriteIfReady();
             }
 
@@ -481,7 +484,7 @@ namespace PowerFCTuner
 
         /// <summary>
         /// Keeps only the newest MaximumAutotuneSamplesPerCell samples per cell by dropping the
-        /// oldest from the front.
+        /// oldest from the front. The cell's total accepted count is not trimmed.
         /// </summary>
         private void AddAcceptedAfrSample(string cellKey, AcceptedAfrSample sample)
         {
@@ -492,6 +495,7 @@ namespace PowerFCTuner
             }
 
             samples.Add(sample);
+            _totalAcceptedAfrSampleCounts[cellKey] = _totalAcceptedAfrSampleCounts.GetValueOrDefault(cellKey) + 1;
             if (samples.Count > MaximumAutotuneSamplesPerCell)
             {
                 samples.RemoveRange(0, samples.Count - MaximumAutotuneSamplesPerCell);
@@ -578,6 +582,7 @@ namespace PowerFCTuner
         {
             _acceptedAfrSamples.Clear();
             _lastAppliedAutotuneSampleCounts.Clear();
+            _totalAcceptedAfrSampleCounts.Clear();
             _lastAutotuneGateData = null;
             _lastAutotuneGateDataUtc = DateTime.MinValue;
             _currentAutotuneCellRow = null;
@@ -586,13 +591,14 @@ namespace PowerFCTuner
         }
 
         /// <summary>
-        /// Drops one cell's samples and applied count, leaving the gate and dwell state alone.
+        /// Drops one cell's samples and counts, leaving the gate and dwell state alone.
         /// </summary>
         private void ClearAcceptedAfrSamples(int row, int col)
         {
             var cellKey = CellKey(row, col);
             _acceptedAfrSamples.Remove(cellKey);
             _lastAppliedAutotuneSampleCounts.Remove(cellKey);
+            _totalAcceptedAfrSampleCounts.Remove(cellKey);
         }
 
         private static bool IsMapCell(DataTable table, int row, int col)

@@ -367,7 +367,7 @@ public partial class MainWindow : Window
         return new PfcSession
         {
             SoftwareVersion = "V2.13",
-            SourceName = _tuningDocument?.SourceName ?? _currentDocument?.SourceName ?? "-",
+            SourceName = _currentDocument?.SourceName ?? _tuningDocument?.SourceName ?? "-",
             ModelName = ModelText.Text,
             Version = VersionText.Text,
             MapRecords = RecordsToSessionDictionary(_currentDocument),
@@ -511,11 +511,7 @@ public partial class MainWindow : Window
         RefreshTpsPercent();
         // Grids are rebound only after all tables have been restored, so each grid shows the
         // session's data.
-        SetMapGrid(TuningInjectorGrid, _workingInjectorTable);
-        SetMapGrid(TuningBaseGrid, _workingBaseTable);
-        SetMapGrid(TuningIgnitionGrid, _workingIgnitionTable);
-        SetMapGrid(TuningSecondIgnitionGrid, _workingSecondIgnitionTable);
-        SetMapGrid(TuningVvtiGrid, _workingVvtiTable);
+        RefreshTuningUpdateViews();
         SetMapGrid(AfrGrid, _afrTable);
         RefreshLoggedAfrGrid();
         UpdateUiState();

@@ -204,10 +204,10 @@ namespace PowerFCTuner
         }
 
         /// <summary>
-        /// Accepts the index at the end of the label after a space, between two spaces, or followed
-        /// by a space anywhere. For index 1, "Injector 01" matches by the padded suffix and "Stage
-        /// 1 Duty" by the spaced form. The last two checks also accept the index at the very start,
-        /// as in "1 Boost".
+        /// Accepts the index at the end of the label after a space, between two spaces, or at the
+        /// start followed by a space. For index 1, "Injector 01" matches by the padded suffix and
+        /// "Stage 1 Duty" by the spaced form. The last two checks accept the index at the very
+        /// start, as in "1 Boost", so index 2 does not match "Stage 12 Duty".
         /// </summary>
         private static bool HasSettingIndex(string label, string indexText, string paddedIndexText)
         {
@@ -215,8 +215,8 @@ namespace PowerFCTuner
                 || label.EndsWith(" " + paddedIndexText, StringComparison.OrdinalIgnoreCase)
                 || label.Contains(" " + indexText + " ", StringComparison.OrdinalIgnoreCase)
                 || label.Contains(" " + paddedIndexText + " ", StringComparison.OrdinalIgnoreCase)
-                || label.Contains(indexText + " ", StringComparison.OrdinalIgnoreCase)
-                || label.Contains(paddedIndexText + " ", StringComparison.OrdinalIgnoreCase);
+                || label.StartsWith(indexText + " ", StringComparison.OrdinalIgnoreCase)
+                || label.StartsWith(paddedIndexText + " ", StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>

@@ -135,11 +135,15 @@ public partial class MainWindow
                 for (int c = 0; c < matrix[r].Length && startColumnIndex + c < editableColumns.Count; c++)
                 {
                     // The paste stops at the first non-numeric value. Cells already written in
-                    // this loop keep their new values, and the refresh shows them.
+                    // this loop keep their new values; the refresh shows them, and the grid's
+                    // range and the update notice follow them.
                     if (!double.TryParse(matrix[r][c].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double value))
                     {
                         StatusText.Text = "Paste stopped: map cells must contain numbers only.";
                         grid.Items.Refresh();
+                        if (view.Table is DataTable stoppedTable)
+                            grid.Tag = GetRange(stoppedTable);
+                        RefreshMapUpdatesNotice();
                         return;
                     }
 
@@ -226,8 +230,9 @@ public partial class MainWindow
             int updated = 0;
 
             // Interpolate each selected column vertically between its outermost selected cells.
+            // Cells at display position 0 are left out, so the first column is never written.
             var cellsByColumn = selectedCells
-                .Where(cell => cell.Item is DataRowView)
+                .Where(cell => cell.Item is DataRowView && cell.Column.DisplayIndex > 0)
                 .GroupBy(cell => cell.Column.Header?.ToString() ?? string.Empty)
                 .ToList();
 
@@ -272,9 +277,15 @@ public partial class MainWindow
                 for (int r = first.Row; r <= last.Row; r++)
                 {
                     // The first locked cell in the span stops the whole interpolation and shows
-                    // the popup.
+                    // the popup. Cells already written keep their values, so the grid, its range
+                    // and the update notice are refreshed first.
                     if (IsCellLocked(grid.Name, r, table.Columns.IndexOf(first.Header), showPopup: true))
+                    {
+                        grid.Items.Refresh();
+                        grid.Tag = GetRange(table);
+                        RefreshMapUpdatesNotice();
                         return;
+                    }
                     double fraction = (double)(r - first.Row) / (last.Row - first.Row);
                     double value = firstValue + (lastValue - firstValue) * fraction;
                     rowViews[r].Row[first.Header] = FormatAdjustedValue(grid, value);
@@ -331,7 +342,12 @@ public partial class MainWindow
                     if (string.IsNullOrWhiteSpace(columnName) || columnName == "Load")
                         continue;
                     if (IsCellLocked(grid.Name, first.Row, table.Columns.IndexOf(columnName), showPopup: true))
+                    {
+                        grid.Items.Refresh();
+                        grid.Tag = GetRange(table);
+                        RefreshMapUpdatesNotice();
                         return;
+                    }
 
                     double fraction = (double)(displayIndex - first.Column) / (last.Column - first.Column);
                     double value = firstValue + (lastValue - firstValue) * fraction;

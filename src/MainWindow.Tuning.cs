@@ -61,7 +61,7 @@ public partial class MainWindow
         });
 
         _workingBaseTable = updatedBase;
-        SetMapGrid(TuningBaseGrid, _workingBaseTable);
+        RefreshTuningMapView("Base");
         RefreshMapUpdatesNotice();
         StatusText.Text = $"Copied {copied} calculated change(s) to the Tuning base map.";
     }
@@ -208,11 +208,7 @@ public partial class MainWindow
         _workingSecondIgnitionTable = PfcMapDecoder.CloneForEditing(ignitionSecondary);
         _workingVvtiTable = PfcMapDecoder.CloneForEditing(vvti);
 
-        SetMapGrid(TuningInjectorGrid, _workingInjectorTable);
-        SetMapGrid(TuningBaseGrid, _workingBaseTable);
-        SetMapGrid(TuningIgnitionGrid, _workingIgnitionTable);
-        SetMapGrid(TuningSecondIgnitionGrid, _workingSecondIgnitionTable);
-        SetMapGrid(TuningVvtiGrid, _workingVvtiTable);
+        RefreshTuningUpdateViews();
 
         if (resetCollectedSession)
         {
@@ -276,11 +272,7 @@ public partial class MainWindow
         _workingIgnitionTable = PfcMapDecoder.CloneForEditing(PfcMapDecoder.CreateMapTable(document, PfcMapKind.Ignition));
         _workingSecondIgnitionTable = PfcMapDecoder.CloneForEditing(PfcMapDecoder.CreateMapTable(document, PfcMapKind.IgnitionSecondary));
         _workingVvtiTable = PfcMapDecoder.CloneForEditing(PfcMapDecoder.CreateMapTable(document, PfcMapKind.Vvti));
-        SetMapGrid(TuningInjectorGrid, _workingInjectorTable);
-        SetMapGrid(TuningBaseGrid, _workingBaseTable);
-        SetMapGrid(TuningIgnitionGrid, _workingIgnitionTable);
-        SetMapGrid(TuningSecondIgnitionGrid, _workingSecondIgnitionTable);
-        SetMapGrid(TuningVvtiGrid, _workingVvtiTable);
+        RefreshTuningUpdateViews();
         // An offline load always resets the logging session, unlike LoadDocument.
         ResetCollectedTuningSession(document, false);
 

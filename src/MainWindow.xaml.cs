@@ -80,12 +80,13 @@ public partial class MainWindow : Window
     private string _workingFolder = "";
     private readonly List<AuxiliaryInput> _auxiliaryInputs = CreateDefaultAuxiliaryInputs();
     /// <summary>
-    /// These three maps use ordinal keys, so keys match only when their characters are exactly
+    /// These four maps use ordinal keys, so keys match only when their characters are exactly
     /// equal, case included.
     /// </summary>
     private readonly Dictionary<string, HashSet<string>> _lockedMapCells = new(StringComparer.Ordinal);
     private readonly Dictionary<string, List<AcceptedAfrSample>> _acceptedAfrSamples = new(StringComparer.Ordinal);
     private readonly Dictionary<string, int> _lastAppliedAutotuneSampleCounts = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, int> _totalAcceptedAfrSampleCounts = new(StringComparer.Ordinal);
     private bool _isOnline;
     private bool _loggingActive;
     private bool _autoTuningActive;

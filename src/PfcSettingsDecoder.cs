@@ -292,7 +292,7 @@ public static class PfcSettingsDecoder
         [0xD6] = BuildFunctionSelect(),
         [0xAD] = new FieldSpec[]
         {
-            new("FC Box Custom Features", "Tuner String", 0, FieldKind.Ascii8, 1, 0),
+            new("FC Box Custom Features", "Tuner String", 4, FieldKind.Ascii8, 1, 0),
             new("FC Box Custom Features", "Tuner String Enabled", 0, FieldKind.BitFlag, 2, 0),
             new("FC Box Custom Features", "Boost Switch (SW4/AN8)", 1, FieldKind.BitFlag, 2, 0),
             new("FC Box Custom Features", "Anti Lag Switch (SW3)", 1, FieldKind.BitFlag, 16, 0),

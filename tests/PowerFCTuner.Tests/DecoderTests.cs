@@ -74,6 +74,13 @@ public sealed class DecoderTests
         Assert.True(PfcSettingsDecoder.TryApplyParsedTable(table, existing, out var payloads, out _));
         Assert.Equal(new byte[] { 0x02, 0x03, 0xF4, 0x40 }, payloads[0xAD]);
 
+        var named = Document(("AD", "00 13 F6 40" + Convert.ToHexString(Encoding.ASCII.GetBytes("TUNER 12"))));
+        var namedTable = PfcSettingsDecoder.CreateParsedTable(named, [0xAD]);
+        Assert.Equal("TUNER 12", Row(namedTable, "Tuner String")[PfcSettingsDecoder.ValueColumn]);
+        Row(namedTable, "Tuner String Enabled")[PfcSettingsDecoder.ValueColumn] = "true";
+        Assert.True(PfcSettingsDecoder.TryApplyParsedTable(namedTable, PfcSettingsDecoder.GetExistingPayloads(named, [0xAD]), out var namedPayloads, out _));
+        Assert.Equal("02 13 F6 40 54 55 4E 45 52 20 31 32", PfcDatParser.ToHex(namedPayloads[0xAD]));
+
         Row(table, "Rev Limit")[PfcSettingsDecoder.ValueColumn] = "7,5";
         Assert.False(PfcSettingsDecoder.TryApplyParsedTable(table, existing, out _, out var error));
         Assert.Equal("Rev Limit must be numeric.", error);

@@ -81,8 +81,8 @@ public partial class MainWindow : Window
     /// </summary>
     private (ushort[] Load, ushort[] Rpm) GetCurrentWorkingAxes(PfcMapDocument document)
     {
-        var load = TryReadLoadAxis(_workingBaseTable) ?? TryReadLoadAxis(_workingInjectorTable) ?? PfcMapDecoder.ExtractAxes(document).Item1;
-        var rpm = TryReadRpmAxis(_workingBaseTable) ?? TryReadRpmAxis(_workingInjectorTable) ?? PfcMapDecoder.ExtractAxes(document).Item2;
+        var load = TryReadLoadAxis(_workingBaseTable) ?? TryReadLoadAxis(_workingInjectorTable) ?? PfcMapDecoder.ExtractAxes(document).Load;
+        var rpm = TryReadRpmAxis(_workingBaseTable) ?? TryReadRpmAxis(_workingInjectorTable) ?? PfcMapDecoder.ExtractAxes(document).Rpm;
         return (load, rpm);
     }
 
@@ -92,13 +92,13 @@ public partial class MainWindow : Window
     /// </summary>
     private static ushort[]? TryReadLoadAxis(DataTable? table)
     {
-        if (table == null || table.Rows.Count < 20)
+        if (table == null || table.Rows.Count < PfcMapDecoder.GridSize)
         {
             return null;
         }
 
         var values = new List<ushort>();
-        for (var i = 0; i < 20; i++)
+        for (var i = 0; i < PfcMapDecoder.GridSize; i++)
         {
             if (!ushort.TryParse(table.Rows[i][0]?.ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var value))
             {
@@ -117,13 +117,13 @@ public partial class MainWindow : Window
     /// </summary>
     private static ushort[]? TryReadRpmAxis(DataTable? table)
     {
-        if (table == null || table.Columns.Count <= 20)
+        if (table == null || table.Columns.Count <= PfcMapDecoder.GridSize)
         {
             return null;
         }
 
         var values = new List<ushort>();
-        for (var i = 1; i <= 20; i++)
+        for (var i = 1; i <= PfcMapDecoder.GridSize; i++)
         {
             if (!ushort.TryParse(table.Columns[i].ColumnName, NumberStyles.Integer, CultureInfo.InvariantCulture, out var value))
             {
@@ -144,7 +144,7 @@ public partial class MainWindow : Window
     private static ushort[] BuildScaledAxis(IReadOnlyList<ushort> oldAxis, ushort newMax)
     {
         var oldMin = oldAxis.Count > 0 ? oldAxis[0] : (ushort)0;
-        var result = new ushort[20];
+        var result = new ushort[PfcMapDecoder.GridSize];
         for (var i = 0; i < result.Length; i++)
         {
             var ratio = result.Length == 1 ? 0 : i / (double)(result.Length - 1);
@@ -184,9 +184,9 @@ public partial class MainWindow : Window
 
         // Assumes the new axes hold 20 points each. Data columns are offset by one because column
         // 0 holds the load label.
-        for (var row = 0; row < 20; row++)
+        for (var row = 0; row < PfcMapDecoder.GridSize; row++)
         {
-            for (var column = 0; column < 20; column++)
+            for (var column = 0; column < PfcMapDecoder.GridSize; column++)
             {
                 // If a neighbouring source cell cannot be read, the target cell is left as the
                 // shell created it instead of getting a partial value.

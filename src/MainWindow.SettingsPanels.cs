@@ -188,7 +188,7 @@ namespace PowerFCTuner
         {
             return sectionKey switch
             {
-                "Map Reference" => BuildIndexedPairGrid(rows, "Load", "RPM", "Load", "RPM", 20),
+                "Map Reference" => BuildIndexedPairGrid(rows, "Load", "RPM", "Load", "RPM", PfcMapDecoder.GridSize),
                 "Injectors" => BuildIndexedPairGrid(rows, "Correction", "Offset", "Correction", "Lag(mS)", 6, "Injector"),
                 "Inj vs Accel TPS1" => BuildIndexedPairGrid(rows, "TPS", "Setting", "TPS (V/t)", "Setting", 3),
                 "INJ vs TPS" => BuildIndexedPairGrid(rows, "TPS", "Setting", "TPS (V)", "Setting", 6),

@@ -173,7 +173,7 @@ public partial class MainWindow
 
         _currentDocument = document;
         _tuningDocument = document;
-        var (rpmAxis, map20Axis) = PfcMapDecoder.ExtractAxes(document);
+        var (loadAxis, rpmAxis) = PfcMapDecoder.ExtractAxes(document);
         var modelName = string.IsNullOrWhiteSpace(document.ModelName) ? "-" : document.ModelName;
         var version = string.IsNullOrWhiteSpace(document.Version) ? "-" : document.Version;
 
@@ -230,7 +230,7 @@ public partial class MainWindow
         RefreshMapUpdatesNotice();
         // Both axes are expected to have 20 entries. If either does not, the status line warns
         // that axis record 8A is missing.
-        if (rpmAxis.Length != 20 || map20Axis.Length != 20)
+        if (loadAxis.Length != PfcMapDecoder.GridSize || rpmAxis.Length != PfcMapDecoder.GridSize)
         {
             StatusText.Text = "Map loaded. Axis record 8A is missing.";
         }
@@ -246,7 +246,7 @@ public partial class MainWindow
         var previousAfrTable = PreserveTargetAfrForDocument(_afrTable, document);
         _tuningDocument = document;
 
-        var (rpmAxis, map20Axis) = PfcMapDecoder.ExtractAxes(document);
+        var (loadAxis, rpmAxis) = PfcMapDecoder.ExtractAxes(document);
         var modelName = string.IsNullOrWhiteSpace(document.ModelName) ? "-" : document.ModelName;
         var version = string.IsNullOrWhiteSpace(document.Version) ? "-" : document.Version;
 
@@ -280,7 +280,7 @@ public partial class MainWindow
         SetMapGrid(AfrGrid, _afrTable);
         RefreshLoggedAfrGrid();
         RefreshMapUpdatesNotice();
-        if (rpmAxis.Length != 20 || map20Axis.Length != 20)
+        if (loadAxis.Length != PfcMapDecoder.GridSize || rpmAxis.Length != PfcMapDecoder.GridSize)
         {
             StatusText.Text = "Map loaded into Tuning. Axis record 8A is missing.";
         }

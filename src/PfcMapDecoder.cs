@@ -32,7 +32,7 @@ public static class PfcMapDecoder
     /// <summary>
     /// 100 bytes fill five 20-row columns, so four byte tables cover the full 400-cell grid.
     /// </summary>
-    private const int BytesPerTable = 100;
+    public const int BytesPerTable = 100;
 
     public static DataTable CreateMapTable(PfcMapDocument? document, PfcMapKind kind)
     {
@@ -112,15 +112,15 @@ public static class PfcMapDecoder
         return table;
     }
 
-    public static (ushort[] Rpm, ushort[] Load) ExtractAxes(PfcMapDocument? document)
+    public static (ushort[] Load, ushort[] Rpm) ExtractAxes(PfcMapDocument? document)
     {
         if (document is null || !document.Records.TryGetValue(0x8A, out var record))
         {
             return ([], []);
         }
 
-        // Reads at most 40 little-endian words: the first 20 are the rpm axis, the next 20 the
-        // load axis. A short payload gives a shorter array, and the shell then falls back to
+        // Reads at most 40 little-endian words: the first 20 are the load axis, the next 20 the
+        // rpm axis. A short payload gives a shorter array, and the shell then falls back to
         // numbered labels.
         var axisValues = ReadU16Le(record.Payload, 40);
         return (axisValues.Take(GridSize).ToArray(), axisValues.Skip(GridSize).Take(GridSize).ToArray());
@@ -199,20 +199,20 @@ public static class PfcMapDecoder
     {
         var axes = ExtractAxes(document);
         var table = new DataTable();
-        // The column named Load holds the rpm values as row labels, and the load values become the
-        // 20 column headers, or C01–C20 when the load axis is incomplete.
+        // The column named Load holds the load values as row labels, and the rpm values become the
+        // 20 column headers, or C01–C20 when the rpm axis is incomplete.
         table.Columns.Add("Load");
         for (int c = 0; c < GridSize; c++)
         {
-            var header = axes.Load.Length == GridSize ? $"{axes.Load[c]}" : $"C{c + 1:00}";
+            var header = axes.Rpm.Length == GridSize ? $"{axes.Rpm[c]}" : $"C{c + 1:00}";
             table.Columns.Add(header);
         }
 
-        var rpm = axes.Rpm;
+        var load = axes.Load;
         for (int r = 0; r < GridSize; r++)
         {
             var row = table.NewRow();
-            row[0] = rpm.Length == GridSize ? rpm[r].ToString() : (r + 1).ToString();
+            row[0] = load.Length == GridSize ? load[r].ToString() : (r + 1).ToString();
             table.Rows.Add(row);
         }
 

@@ -346,7 +346,7 @@ namespace PowerFCTuner
             accepted = new AcceptedAfrSample(0, 1, 0, DateTime.UtcNow);
             filteredAfr = 0;
             filteredRatio = 1;
-            if (!afr.HasValue || afr.Value is < 7.0 or > MaximumValidAfr)
+            if (!afr.HasValue || afr.Value is < MinimumValidAfr or > MaximumValidAfr)
             {
                 return false;
             }
@@ -385,7 +385,7 @@ namespace PowerFCTuner
 
             // Every rejection from here on refreshes the gate snapshot, so the stability check
             // always compares against the previous frame that reached this stage.
-            if ((nowUtc - _currentAutotuneCellEnteredUtc).TotalMilliseconds < 500)
+            if ((nowUtc - _currentAutotuneCellEnteredUtc).TotalMilliseconds < MinimumAutotuneCellDwellMs)
             {
                 RememberAutotuneGateData(data, nowUtc);
                 return false;
@@ -630,7 +630,7 @@ namespace PowerFCTuner
             var highRegion = Math.Clamp((loadFactor * 0.65) + (rpmFactor * 0.35), 0.0, 1.0);
             var curvedHighRegion = Math.Pow(highRegion, 0.75);
             var value = 100.0 - (90.0 * curvedHighRegion);
-            return (int)Math.Clamp(Math.Round(value), 10.0, 100.0);
+            return (int)Math.Clamp(Math.Round(value), AggressiveHighCellSampleRequirement, AggressiveLowCellSampleRequirement);
         }
 
         /// <summary>

@@ -267,8 +267,6 @@ namespace PowerFCTuner
                 waiting.Add($"speed {data.SpeedKph} / {minSpeed:0.#}");
             }
 
-            _ = GetAfrSourceInput();
-
             return waiting;
         }
 
@@ -300,7 +298,6 @@ namespace PowerFCTuner
         /// </summary>
         private bool TryGetCurrentTpsPercent(out double percent)
         {
-            percent = 0;
             return double.TryParse(TpsPercentText.Text?.Replace("%", "", StringComparison.OrdinalIgnoreCase), NumberStyles.Float, CultureInfo.InvariantCulture, out percent);
         }
 
@@ -695,7 +692,7 @@ namespace PowerFCTuner
             // The current cell and the column headers are captured before editing so the selection
             // can be rebuilt after the refresh.
             var current = targets.FirstOrDefault();
-            var targetRows = targets.Select(cell => new { Item = cell.Item, Header = cell.Column.Header?.ToString() })
+            var cellsToReselect = targets.Select(cell => new { Item = cell.Item, Header = cell.Column.Header?.ToString() })
                 .Where(cell => cell.Item != null && !string.IsNullOrWhiteSpace(cell.Header))
                 .ToList();
 
@@ -736,7 +733,7 @@ namespace PowerFCTuner
             }
 
             grid.SelectedCells.Clear();
-            foreach (var selectedCell in targetRows)
+            foreach (var selectedCell in cellsToReselect)
             {
                 // Columns are matched by header text, ignoring case, to reselect the same cells.
                 var column = grid.Columns.FirstOrDefault(candidate => string.Equals(candidate.Header?.ToString(), selectedCell.Header, StringComparison.OrdinalIgnoreCase));

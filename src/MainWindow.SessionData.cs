@@ -105,9 +105,9 @@ public partial class MainWindow : Window
     /// </summary>
     private static Dictionary<string, string> RecordsToSessionDictionary(PfcMapDocument? document)
     {
-        return (document == null ? null : document.Records.Values
+        return document?.Records.Values
             .OrderBy(static record => record.Id)
-            .ToDictionary(static record => record.IdHex, static record => string.Concat(record.Payload.Select(static b => b.ToString("X2")))))
+            .ToDictionary(static record => record.IdHex, static record => string.Concat(record.Payload.Select(static b => b.ToString("X2"))))
             ?? new Dictionary<string, string>();
     }
 
@@ -573,8 +573,8 @@ public partial class MainWindow : Window
     /// </summary>
     private byte EncodeInjectorValue(double value)
     {
-        var afrValue = TuningInjectorAfrToggle.IsChecked == true && value > 0.0 ? 14.7 / value : value;
-        return (byte)Math.Clamp((int)Math.Round(afrValue * 256.0 - 128.0), 0, 255);
+        var correction = TuningInjectorAfrToggle.IsChecked == true && value > 0.0 ? 14.7 / value : value;
+        return (byte)Math.Clamp((int)Math.Round(correction * 256.0 - 128.0), 0, 255);
     }
 
     private static DataTable ConvertInjectorTable(DataTable source, bool toAfr)
@@ -587,7 +587,7 @@ public partial class MainWindow : Window
                 return;
             }
 
-            var converted = toAfr ? 14.7 / current : 14.7 / current;
+            var converted = 14.7 / current;
             table.Rows[row][col] = converted.ToString("0.000", CultureInfo.InvariantCulture);
         });
         return table;
@@ -595,7 +595,7 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Grids with fewer than 400 parsable cells produce no payloads. Each table id takes the next
-    /// block of AggressiveLowCellSampleRequirement values in column-major order, each value passed
+    /// block of PfcMapDecoder.BytesPerTable values in column-major order, each value passed
     /// through the encoder.
     /// </summary>
     private static Dictionary<byte, byte[]> BuildByteMapPayloads(DataTable table, byte[] tableIds, Func<double, byte> encode)
@@ -609,7 +609,7 @@ public partial class MainWindow : Window
 
         for (var i = 0; i < tableIds.Length; i++)
         {
-            payloads[tableIds[i]] = values.Skip(i * AggressiveLowCellSampleRequirement).Take(AggressiveLowCellSampleRequirement).Select(encode).ToArray();
+            payloads[tableIds[i]] = values.Skip(i * PfcMapDecoder.BytesPerTable).Take(PfcMapDecoder.BytesPerTable).Select(encode).ToArray();
         }
 
         return payloads;

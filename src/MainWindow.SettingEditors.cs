@@ -514,7 +514,7 @@ namespace PowerFCTuner
             foreach (var id in GetMapTableIds(mapName))
             {
                 if (_currentDocument.Records.TryGetValue(id, out var record))
-                    _tuningDocument!.Records[id] = new PfcRecord(record.Id, record.Payload.ToArray(), record.ChecksumOk, record.RawFrame?.ToArray());
+                    _tuningDocument!.Records[id] = new PfcRecord(record.Id, record.Payload.ToArray(), record.ChecksumOk, record.RawFrame.ToArray());
             }
         }
 

@@ -27,7 +27,7 @@ public partial class MainWindow : Window
         var title = GetSettingsGroupTitle(groupName);
         var workingTable = PfcSettingsDecoder.CreateParsedTable(GetSettingsSourceDocument(), GetSettingTableNames(groupName).Keys);
         var changed = false;
-        var savedOrWritten = false;
+        var written = false;
         var settingsPanel = new WrapPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(6) };
         var readButton = CreateInlineSettingsButton("Read", 90);
         var writeButton = CreateInlineSettingsButton("Write", 90);
@@ -62,7 +62,7 @@ public partial class MainWindow : Window
         PopulateSettings();
         window.ShowDialog();
         // After a write the Settings tab is drawn again from the documents the read-back went to.
-        if (savedOrWritten)
+        if (written)
         {
             RefreshSettingsGrids();
         }
@@ -151,7 +151,7 @@ public partial class MainWindow : Window
                     progress: displayProgress,
                     cancellationToken: CancellationToken.None);
                 MergeDocumentRecords(document);
-                savedOrWritten = true;
+                written = true;
                 changed = false;
                 StatusText.Text = $"{title} settings written.";
             }

@@ -19,11 +19,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using WpfColor = System.Windows.Media.Color;
-using WpfColorConverter = System.Windows.Media.ColorConverter;
-using WpfBrush = System.Windows.Media.Brush;
-using WpfBrushes = System.Windows.Media.Brushes;
-using WpfSolidColorBrush = System.Windows.Media.SolidColorBrush;
+using System.Windows.Media;
 
 namespace PowerFCTuner;
 
@@ -410,7 +406,7 @@ public partial class MainWindow : Window
         var (currentLoad, currentRpm) = GetCurrentWorkingAxes(sourceDocument);
         // Re-scaling needs exactly 20 breakpoints on each axis. The last element is taken as the
         // axis maximum and used to fill the input boxes.
-        if (currentLoad.Length != 20 || currentRpm.Length != 20)
+        if (currentLoad.Length != PfcMapDecoder.GridSize || currentRpm.Length != PfcMapDecoder.GridSize)
         {
             StatusText.Text = "Current map axes are not available for re-scaling.";
             return;
@@ -423,7 +419,7 @@ public partial class MainWindow : Window
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
             ResizeMode = ResizeMode.NoResize,
             SizeToContent = SizeToContent.WidthAndHeight,
-            Background = (WpfBrush)new WpfSolidColorBrush(WpfColor.FromRgb(248, 250, 252))
+            Background = new SolidColorBrush(Color.FromRgb(248, 250, 252))
         };
 
         var panel = new StackPanel

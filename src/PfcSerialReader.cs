@@ -595,8 +595,7 @@ public sealed class PfcSerialReader
         {
             try
             {
-                var b = (byte)port.ReadByte();
-                tail.Enqueue(b);
+                tail.Enqueue((byte)port.ReadByte());
                 while (tail.Count > 3)
                 {
                     tail.Dequeue();

@@ -15,7 +15,7 @@ public static class WitePacketDecoder
         for (var offset = 0; offset < bytes.Length - 2; offset++)
         {
             // The second byte plus one is the total length, so 0x06 there means a 7-byte packet.
-            var promisedLength = bytes[offset + 1] + 1; var length = promisedLength;
+            var length = bytes[offset + 1] + 1;
             if (length < 3 || length > 260 || offset + length > bytes.Length) continue;
             var packet = bytes.Slice(offset, length);
             if (!ChecksumOk(packet)) continue;
